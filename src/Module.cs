@@ -1,0 +1,407 @@
+using DataLoader;
+using Microsoft.VisualC;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Threading;
+using System.Windows.Forms;
+
+internal class Module
+{
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int fclose(_iobuf* _File);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int atoi(sbyte* _Str);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern sbyte* fgets(sbyte* _Dst, int _SizeInBytes, _iobuf* _File);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern _iobuf* fopen(sbyte* _Filename, sbyte* _Mode);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int fputs(sbyte* _Str, _iobuf* _File);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern sbyte* strncpy(sbyte* _Destination, sbyte* _Source, uint _Count);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern uint strlen(sbyte* _Str);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int strncmp(sbyte* _Str1, sbyte* _Str2, uint _MaxCount);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern void* @new(uint _Size);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void dk();
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern void dl();
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern void* memset(void* _Dst, int _Val, uint _Size);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int SetCommState(void* Handle, _DCB* Dcb);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int GetCommState(void* Handle, _DCB* Dcb);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int CloseHandle(void* hObject);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern uint GetLastError();
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int SetupComm(void* Handle, uint Inqueue, uint OutQueue);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern void* CreateEventA(_SECURITY_ATTRIBUTES* lpEventAttributes, int bManualReset, int bInitialState, sbyte* lpName);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int SetCommTimeouts(void* Handle, _COMMTIMEOUTS* Timeouts);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern void* CreateFileA(sbyte* lpFileName, uint dwDesiredAccess, uint dwShareMode, _SECURITY_ATTRIBUTES* lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, void* hTempleteFile);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int ClearCommError(void* hFile, uint* lpErrors, _COMSTAT* lpStat);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern uint WaitForSingleObject(void* hHandle, uint dwMilliseconds);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int ReadFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToRead, uint* lpNumberOfBytesRead, _OVERLAPPED* lpOverlapped);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int GetOverlappedResult(void* hFile, _OVERLAPPED* lpOverlapped, uint* lpNumberOfBytesTransferred, int bWait);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern int WriteFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToWrite, uint* lpNumberOfBytesWritten, _OVERLAPPED* lpOverlapped);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern uint _WinMainCRTStartup();
+
+	public unsafe static void DlConfigCtor(DlConfig* thisPtr)
+	{
+	}
+
+	public unsafe static int DlConfigGetBaudRate(DlConfig* thisPtr)
+	{
+		int result = *(int*)((byte*)thisPtr + 4);
+		return result;
+	}
+
+	public unsafe static sbyte* DlInterfaceGetMessage(DlInterface* thisPtr)
+	{
+		sbyte* result = (sbyte*)((byte*)thisPtr + 956);
+		return result;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe static bool DlInterfaceQueueCommand(DlInterface* thisPtr, byte* stringPtr, byte* goodResponsePtr, ushort timeout)
+	{
+		bool result;
+		if (stringPtr == null)
+		{
+			result = false;
+		}
+		else if (goodResponsePtr == null)
+		{
+			result = false;
+		}
+		else
+		{
+			*(short*)((byte*)thisPtr + 1062) = 0;
+			// Copies at most 300 bytes and stops at the first zero, so the command must fit 300
+			// bytes. The terminating zero is not copied, and shorter commands leave earlier
+			// contents behind.
+			while (*(ushort*)((byte*)thisPtr + 1062) < 300u)
+			{
+				if (*(byte*)((byte*)stringPtr + *(ushort*)((byte*)thisPtr + 1062)) == 0)
+				{
+					break;
+				}
+				*(byte*)((byte*)thisPtr + 56 + *(ushort*)((byte*)thisPtr + 1062)) = *(byte*)((byte*)stringPtr + *(ushort*)((byte*)thisPtr + 1062));
+				*(short*)((byte*)thisPtr + 1062) = (short)(*(ushort*)((byte*)thisPtr + 1062) + 1u);
+			}
+			*(short*)((byte*)thisPtr + 1064) = 7;
+			*(sbyte*)((byte*)thisPtr + 1066) = 0;
+			*(sbyte*)((byte*)thisPtr + 1067) = 1;
+			*(int*)((byte*)thisPtr + 1068) = (int)goodResponsePtr;
+			*(int*)((byte*)thisPtr + 1072) = 0;
+			*(short*)((byte*)thisPtr + 1076) = (short)Module.strlen((sbyte*)goodResponsePtr);
+			*(ushort*)((byte*)thisPtr + 1078) = timeout;
+			result = true;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Sum of all bytes modulo 256; for example 0xF0 + 0x20 gives 0x10. A null buffer or zero
+	/// length returns 0, the same value a real all-zero block would give.
+	/// </summary>
+	public unsafe static byte DlChecksum(byte* bufferPtr, ushort bufferLength)
+	{
+		byte result;
+		if (bufferPtr == null)
+		{
+			result = 0;
+		}
+		else
+		{
+			byte b = 0;
+			for (ushort num = 0; num < bufferLength; num += 1)
+			{
+				b = (byte)((uint)b + (uint)(*(byte*)((byte*)bufferPtr + num)));
+			}
+			result = b;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Copies exactly 36 payload bytes, appends their additive checksum, and returns 38. Any other
+	/// length or a null pointer returns 0 with the buffer untouched, so callers must treat 0 as
+	/// failure.
+	/// </summary>
+	public unsafe static ushort DownloadCreateDataBlock(byte* bufferPtr, byte* dataPtr, ushort dataLength)
+	{
+		ushort num = 0;
+		ushort result;
+		if (bufferPtr == null)
+		{
+			result = 0;
+		}
+		else if (dataPtr == null)
+		{
+			result = 0;
+		}
+		else if (dataLength != 36)
+		{
+			result = 0;
+		}
+		else
+		{
+			for (ushort num2 = 0; num2 < 36; num2 += 1)
+			{
+				if (num2 >= dataLength)
+				{
+					break;
+				}
+				*(byte*)((byte*)bufferPtr + num) = *(byte*)((byte*)dataPtr + num2);
+				num += 1;
+			}
+			byte b = DlChecksum(bufferPtr, num);
+			*(byte*)((byte*)bufferPtr + num) = b;
+			// The checksum byte counts once and the length is advanced one more time, giving 36 +
+			// 1 + 1 = 38, so the buffer needs at least 38 bytes. The 38th byte is never written
+			// here.
+			num += 1;
+			num += 1;
+			result = num;
+		}
+		return result;
+	}
+
+	public unsafe static int WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, sbyte* lpCmdLine, int nCmdShow)
+	{
+		// Windows Forms needs a single-threaded apartment, and it must be set before the form is
+		// created and run.
+		Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+		Application.Run(new Form1());
+		int result = 0;
+		return result;
+	}
+
+	/// <summary>
+	/// Defaults are port 1 and 19200 baud, closed, with hex-ASCII off and no handle. The two
+	/// 20-byte blocks at offsets 16 and 36 are zeroed so that Close sees null handles at offsets 32
+	/// and 52.
+	/// </summary>
+	[SpecialName]
+	public unsafe static Serial* SerialCtor(Serial* thisPtr)
+	{
+		*(int*)thisPtr = 1;
+		*(int*)((byte*)thisPtr + 4) = 19200;
+		*(sbyte*)((byte*)thisPtr + 8) = 0;
+		*(sbyte*)((byte*)thisPtr + 9) = 0;
+		*(int*)((byte*)thisPtr + 12) = 0;
+		Module.memset((byte*)thisPtr + 16, 0, 20u);
+		Module.memset((byte*)thisPtr + 36, 0, 20u);
+		return thisPtr;
+	}
+
+	public unsafe static void SerialDtor(Serial* thisPtr)
+	{
+		SerialClose(thisPtr);
+	}
+
+	public unsafe static void SerialSetPort(Serial* thisPtr, int* portValue)
+	{
+		*(int*)thisPtr = *portValue;
+	}
+
+	public unsafe static int SerialGetPort(Serial* thisPtr)
+	{
+		int result = *(int*)((byte*)thisPtr + 0);
+		return result;
+	}
+
+	public unsafe static int SerialGetBaudRate(Serial* thisPtr)
+	{
+		int result = *(int*)((byte*)thisPtr + 4);
+		return result;
+	}
+
+	/// <summary>
+	/// Copies the raw byte of the bool, so any non-zero value reads back as true.
+	/// </summary>
+	public unsafe static void SerialSetHexAsciiFlag(Serial* thisPtr, bool* hexAsciiFlagValue)
+	{
+		*(byte*)((byte*)thisPtr + 9) = *(byte*)hexAsciiFlagValue;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe static bool SerialGetHexAsciiFlag(Serial* thisPtr)
+	{
+		byte result = *(byte*)((byte*)thisPtr + 9);
+		return result != 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe static bool SerialIsOpen(Serial* thisPtr)
+	{
+		byte result = *(byte*)((byte*)thisPtr + 8);
+		return result != 0;
+	}
+
+	/// <summary>
+	/// Does nothing unless the port is marked open and its handle is non-zero. The two handles at
+	/// offsets 32 and 52 are closed before the port handle, and only the port handle and open flag
+	/// are reset afterward.
+	/// </summary>
+	public unsafe static void SerialClose(Serial* thisPtr)
+	{
+		if (*(byte*)((byte*)thisPtr + 8) != 0 && *(int*)((byte*)thisPtr + 12) != 0)
+		{
+			if (*(int*)((byte*)thisPtr + 32) != 0)
+			{
+				Module.CloseHandle((void*)(*(int*)((byte*)thisPtr + 32)));
+			}
+			if (*(int*)((byte*)thisPtr + 52) != 0)
+			{
+				Module.CloseHandle((void*)(*(int*)((byte*)thisPtr + 52)));
+			}
+			if (*(int*)((byte*)thisPtr + 12) != 0)
+			{
+				Module.CloseHandle((void*)(*(int*)((byte*)thisPtr + 12)));
+			}
+			*(int*)((byte*)thisPtr + 12) = 0;
+			*(sbyte*)((byte*)thisPtr + 8) = 0;
+		}
+	}
+
+	/// <summary>
+	/// Characters outside 0-9, A-F and a-f add nothing, so "G5" yields 0x05 instead of an error.
+	/// </summary>
+	public unsafe static byte HexAsciiToByte(byte* hexAsciiHigh, byte* hexAsciiLow)
+	{
+		byte b = 0;
+		if (*hexAsciiHigh >= 48 && *hexAsciiHigh <= 57)
+		{
+			b = (byte)((*hexAsciiHigh - 48u) * 16u);
+		}
+		else if (*hexAsciiHigh >= 65 && *hexAsciiHigh <= 70)
+		{
+			// Adding 10 before subtracting 'A' maps 'C' (67) to 12, so a high digit 'C'
+			// contributes 0xC0.
+			b = (byte)((*hexAsciiHigh + 10u - 65u) * 16u);
+		}
+		else if (*hexAsciiHigh >= 97 && *hexAsciiHigh <= 102)
+		{
+			b = (byte)((*hexAsciiHigh + 10u - 97u) * 16u);
+		}
+		if (*hexAsciiLow >= 48 && *hexAsciiLow <= 57)
+		{
+			b = (byte)((uint)b + (*hexAsciiLow - 48u));
+		}
+		else if (*hexAsciiLow >= 65 && *hexAsciiLow <= 70)
+		{
+			b = (byte)((uint)b + (*hexAsciiLow + 10u - 65u));
+		}
+		else if (*hexAsciiLow >= 97 && *hexAsciiLow <= 102)
+		{
+			b = (byte)((uint)b + (*hexAsciiLow + 10u - 97u));
+		}
+		byte result = b;
+		return result;
+	}
+
+	/// <summary>
+	/// Converts hex text to bytes in place and returns the byte count. The first pass keeps only
+	/// 0-9 and A-F, so lowercase letters, spaces and separators are discarded. Writing back into
+	/// the same buffer works because the write index never passes the read index.
+	/// </summary>
+	public unsafe static ushort HexAsciiStringToBytes(byte* stringPtr)
+	{
+		ushort readIndex = 0;
+		ushort writeIndex = 0;
+		while (*(byte*)((byte*)stringPtr + readIndex) != 0)
+		{
+			byte c = *(byte*)((byte*)stringPtr + readIndex);
+			if ((c >= 48 && c <= 57) || (c >= 65 && c <= 70))
+			{
+				*(byte*)((byte*)stringPtr + writeIndex) = c;
+				writeIndex += 1;
+			}
+			readIndex += 1;
+		}
+		// Drops a trailing unpaired digit by clearing bit 0, so 7 filtered digits give 6,
+		// converted to 3 bytes.
+		ushort hexLength = (ushort)(writeIndex & 65534u);
+		readIndex = 0;
+		writeIndex = 0;
+		// The second pass reads two characters per byte, so writes stay behind the reads that
+		// still need them; "1A2B" becomes 0x1A, 0x2B with a return of 2. The buffer is not
+		// re-terminated after the bytes.
+		while (readIndex < hexLength)
+		{
+			*(byte*)((byte*)stringPtr + writeIndex) = HexAsciiToByte((byte*)stringPtr + readIndex, (byte*)stringPtr + readIndex + 1);
+			writeIndex += 1;
+			readIndex += 2;
+		}
+		ushort result = writeIndex;
+		return result;
+	}
+}
