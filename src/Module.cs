@@ -1,8 +1,10 @@
 using DataLoader;
 using Microsoft.VisualC;
+using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -10,18 +12,22 @@ internal class Module
 {
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt")]
 	public unsafe static extern int fclose(_iobuf* _File);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt")]
 	public unsafe static extern int atoi(sbyte* _Str);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt")]
 	public unsafe static extern sbyte* fgets(sbyte* _Dst, int _SizeInBytes, _iobuf* _File);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt")]
 	public unsafe static extern _iobuf* fopen(sbyte* _Filename, sbyte* _Mode);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -34,14 +40,17 @@ internal class Module
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt")]
 	public unsafe static extern uint strlen(sbyte* _Str);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt")]
 	public unsafe static extern int strncmp(sbyte* _Str1, sbyte* _Str2, uint _MaxCount);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern void* @new(uint _Size);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -54,42 +63,52 @@ internal class Module
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("msvcrt")]
 	public unsafe static extern void* memset(void* _Dst, int _Val, uint _Size);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int SetCommState(void* Handle, _DCB* Dcb);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int GetCommState(void* Handle, _DCB* Dcb);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int CloseHandle(void* hObject);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public static extern uint GetLastError();
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int SetupComm(void* Handle, uint Inqueue, uint OutQueue);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern void* CreateEventA(_SECURITY_ATTRIBUTES* lpEventAttributes, int bManualReset, int bInitialState, sbyte* lpName);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int SetCommTimeouts(void* Handle, _COMMTIMEOUTS* Timeouts);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern void* CreateFileA(sbyte* lpFileName, uint dwDesiredAccess, uint dwShareMode, _SECURITY_ATTRIBUTES* lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, void* hTempleteFile);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int ClearCommError(void* hFile, uint* lpErrors, _COMSTAT* lpStat);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -98,28 +117,62 @@ internal class Module
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int ReadFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToRead, uint* lpNumberOfBytesRead, _OVERLAPPED* lpOverlapped);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int GetOverlappedResult(void* hFile, _OVERLAPPED* lpOverlapped, uint* lpNumberOfBytesTransferred, int bWait);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
+	[DllImport("kernel32")]
 	public unsafe static extern int WriteFile(void* hFile, void* lpBuffer, uint nNumberOfBytesToWrite, uint* lpNumberOfBytesWritten, _OVERLAPPED* lpOverlapped);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern uint _WinMainCRTStartup();
 
+	/// <summary>
+	/// 19200 baud, unless a line BaudRate=N in DataLoader.cfg in the current folder gives another.
+	/// </summary>
 	public unsafe static void DlConfigCtor(DlConfig* thisPtr)
 	{
+		*(int*)((byte*)thisPtr + 4) = 19200;
+		sbyte* line = stackalloc sbyte[80];
+		fixed (byte* fileName = Encoding.ASCII.GetBytes("DataLoader.cfg\0"), mode = Encoding.ASCII.GetBytes("r\0"), key = Encoding.ASCII.GetBytes("BaudRate=\0"))
+		{
+			_iobuf* file = Module.fopen((sbyte*)fileName, (sbyte*)mode);
+			if (file != null)
+			{
+				while (Module.fgets(line, 80, file) != null)
+				{
+					if (Module.strncmp(line, (sbyte*)key, 9u) == 0)
+					{
+						*(int*)((byte*)thisPtr + 4) = Module.atoi(line + 9);
+					}
+				}
+				Module.fclose(file);
+			}
+		}
 	}
 
 	public unsafe static int DlConfigGetBaudRate(DlConfig* thisPtr)
 	{
 		int result = *(int*)((byte*)thisPtr + 4);
 		return result;
+	}
+
+	/// <summary>
+	/// Its Serial with the defaults, and the rest zero: idle, no command, no message.
+	/// </summary>
+	[SpecialName]
+	public unsafe static DlInterface* DlInterfaceCtor(DlInterface* thisPtr)
+	{
+		SerialCtor((Serial*)thisPtr);
+		Module.memset((byte*)thisPtr + 56, 0, 1024u);
+		return thisPtr;
 	}
 
 	public unsafe static sbyte* DlInterfaceGetMessage(DlInterface* thisPtr)
@@ -234,11 +287,18 @@ internal class Module
 		return result;
 	}
 
+	[STAThread]
+	public unsafe static void Main()
+	{
+		WinMain(null, null, null, 1);
+	}
+
 	public unsafe static int WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, sbyte* lpCmdLine, int nCmdShow)
 	{
 		// Windows Forms needs a single-threaded apartment, and it must be set before the form is
 		// created and run.
-		Thread.CurrentThread.ApartmentState = ApartmentState.STA;
+		if (Thread.CurrentThread.ApartmentState != ApartmentState.STA)
+			Thread.CurrentThread.ApartmentState = ApartmentState.STA;
 		Application.Run(new Form1());
 		int result = 0;
 		return result;
