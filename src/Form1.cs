@@ -8,6 +8,10 @@ namespace DataLoader
 	{
 		private DlConfig* dlConfig;
 		private DlInterface* dlInterface;
+		private NumericUpDown portUpDown = new NumericUpDown();
+		private CheckBox hexAsciiCheckBox = new CheckBox();
+		private Button openButton = new Button();
+		private Label portLabel = new Label();
 		private Label messageLabel = new Label();
 		private Timer processTimer = new Timer();
 
@@ -19,11 +23,52 @@ namespace DataLoader
 			Module.DlInterfaceCtor(dlInterface);
 			Text = "DataLoader";
 			ClientSize = new Size(420, 120);
+			portUpDown.SetBounds(10, 10, 50, 20);
+			portUpDown.Minimum = 1;
+			portUpDown.Maximum = 9;
+			portUpDown.Value = Module.SerialGetPort((Serial*)dlInterface);
+			hexAsciiCheckBox.SetBounds(70, 10, 90, 20);
+			hexAsciiCheckBox.Text = "Hex ASCII";
+			hexAsciiCheckBox.CheckedChanged += HexAsciiCheckBoxCheckedChanged;
+			openButton.SetBounds(170, 8, 75, 24);
+			openButton.Text = "Open";
+			openButton.Click += OpenButtonClick;
+			portLabel.SetBounds(255, 12, 160, 20);
 			messageLabel.SetBounds(120, 84, 290, 20);
-			Controls.Add(messageLabel);
+			Controls.AddRange(new Control[] { portUpDown, hexAsciiCheckBox, openButton, portLabel, messageLabel });
+			FormClosed += (sender, e) => Module.SerialDtor((Serial*)dlInterface);
 			processTimer.Interval = 10;
 			processTimer.Tick += ProcessTimerTick;
 			processTimer.Start();
+		}
+
+		private void HexAsciiCheckBoxCheckedChanged(object sender, EventArgs e)
+		{
+			bool hexAsciiFlag = hexAsciiCheckBox.Checked;
+			Module.SerialSetHexAsciiFlag((Serial*)dlInterface, &hexAsciiFlag);
+		}
+
+		private void OpenButtonClick(object sender, EventArgs e)
+		{
+			Serial* serial = (Serial*)dlInterface;
+			if (Module.SerialIsOpen(serial))
+			{
+				Module.SerialClose(serial);
+				portLabel.Text = "COM" + Module.SerialGetPort(serial) + " closed";
+				openButton.Text = "Open";
+				return;
+			}
+			int port = (int)portUpDown.Value;
+			Module.SerialSetPort(serial, &port);
+			if (Module.SerialOpen(serial, Module.DlConfigGetBaudRate(dlConfig)))
+			{
+				portLabel.Text = "COM" + Module.SerialGetPort(serial) + " open at " + Module.SerialGetBaudRate(serial) + " baud";
+				openButton.Text = "Close";
+			}
+			else
+			{
+				portLabel.Text = "Cannot open COM" + port;
+			}
 		}
 
 		private void ProcessTimerTick(object sender, EventArgs e)

@@ -393,6 +393,108 @@ internal class Module
 	}
 
 	/// <summary>
+	/// Opens COMn (n the port at offset 0) for overlapped I/O at the baud rate, 8N1, with reads that
+	/// return at once, and an event for each OVERLAPPED. Any failing call closes the port handle and
+	/// returns false.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe static bool SerialOpen(Serial* thisPtr, int baudRate)
+	{
+		sbyte* portName = stackalloc sbyte[5];
+		*portName = 67;
+		*(portName + 1) = 79;
+		*(portName + 2) = 77;
+		*(portName + 3) = (sbyte)(48 + *(int*)thisPtr);
+		*(portName + 4) = 0;
+		void* handle = Module.CreateFileA(portName, 3221225472u, 0u, null, 3u, 1073741824u, null);
+		if (handle == (void*)(-1))
+		{
+			return false;
+		}
+		_DCB dcb;
+		_COMMTIMEOUTS timeouts;
+		Module.memset(&timeouts, 0, 20u);
+		*(int*)(&timeouts) = -1;
+		int ok = Module.SetupComm(handle, 1024u, 1024u);
+		if (ok != 0)
+		{
+			ok = Module.GetCommState(handle, &dcb);
+		}
+		if (ok != 0)
+		{
+			*(int*)((byte*)(&dcb) + 4) = baudRate;
+			*((byte*)(&dcb) + 18) = 8;
+			*((byte*)(&dcb) + 19) = 0;
+			*((byte*)(&dcb) + 20) = 0;
+			ok = Module.SetCommState(handle, &dcb);
+		}
+		if (ok != 0)
+		{
+			ok = Module.SetCommTimeouts(handle, &timeouts);
+		}
+		if (ok != 0)
+		{
+			*(int*)((byte*)thisPtr + 32) = (int)Module.CreateEventA(null, 1, 0, null);
+			*(int*)((byte*)thisPtr + 52) = (int)Module.CreateEventA(null, 1, 0, null);
+			ok = ((*(int*)((byte*)thisPtr + 32) != 0 && *(int*)((byte*)thisPtr + 52) != 0) ? 1 : 0);
+		}
+		if (ok == 0)
+		{
+			Module.CloseHandle(handle);
+			return false;
+		}
+		*(int*)((byte*)thisPtr + 12) = (int)handle;
+		*(int*)((byte*)thisPtr + 4) = baudRate;
+		*(sbyte*)((byte*)thisPtr + 8) = 1;
+		return true;
+	}
+
+	/// <summary>
+	/// Writes the bytes and returns how many went out; nothing when the port is not open.
+	/// </summary>
+	public unsafe static uint SerialWrite(Serial* thisPtr, byte* buffer, uint length)
+	{
+		uint written = 0u;
+		if (*(byte*)((byte*)thisPtr + 8) != 0)
+		{
+			void* handle = (void*)(*(int*)((byte*)thisPtr + 12));
+			_OVERLAPPED* overlapped = (_OVERLAPPED*)((byte*)thisPtr + 36);
+			if (Module.WriteFile(handle, buffer, length, &written, overlapped) == 0 && Module.GetLastError() == 997)
+			{
+				Module.GetOverlappedResult(handle, overlapped, &written, 1);
+			}
+		}
+		return written;
+	}
+
+	/// <summary>
+	/// Reads at most size of the bytes already received and returns how many; nothing when the port
+	/// is not open.
+	/// </summary>
+	public unsafe static uint SerialRead(Serial* thisPtr, byte* buffer, uint size)
+	{
+		uint received = 0u;
+		if (*(byte*)((byte*)thisPtr + 8) != 0)
+		{
+			void* handle = (void*)(*(int*)((byte*)thisPtr + 12));
+			_OVERLAPPED* overlapped = (_OVERLAPPED*)((byte*)thisPtr + 16);
+			uint errors;
+			_COMSTAT status;
+			Module.ClearCommError(handle, &errors, &status);
+			uint waiting = *(uint*)((byte*)(&status) + 4);
+			if (waiting > size)
+			{
+				waiting = size;
+			}
+			if (waiting != 0 && Module.ReadFile(handle, buffer, waiting, &received, overlapped) == 0 && Module.GetLastError() == 997)
+			{
+				Module.GetOverlappedResult(handle, overlapped, &received, 1);
+			}
+		}
+		return received;
+	}
+
+	/// <summary>
 	/// Characters outside 0-9, A-F and a-f add nothing, so "G5" yields 0x05 instead of an error.
 	/// </summary>
 	public unsafe static byte HexAsciiToByte(byte* hexAsciiHigh, byte* hexAsciiLow)

@@ -1,9 +1,90 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 public unsafe class ModuleTests
 {
+	[DllImport("libc")]
+	private static extern int openpty(int* master, int* slave, byte* name, void* termios, void* size);
+
+	[DllImport("libc")]
+	private static extern int read(int fd, byte[] buffer, int count);
+
+	[DllImport("libc")]
+	private static extern int write(int fd, byte[] buffer, int count);
+
+	[DllImport("libc")]
+	private static extern int close(int fd);
+
+	private int device;
+
+	/// <summary>A DlInterface whose port COM8 is a pseudo-terminal that the test plays the device on.</summary>
+	private DlInterface* OpenDevice()
+	{
+		int master, slave;
+		byte* name = stackalloc byte[64];
+		openpty(&master, &slave, name, null, null);
+		device = master;
+		Environment.SetEnvironmentVariable("COM8", Marshal.PtrToStringAnsi((IntPtr)name));
+		DlInterface* dlInterface = Module.DlInterfaceCtor((DlInterface*)Module.@new(1080u));
+		int port = 8;
+		Module.SerialSetPort((Serial*)dlInterface, &port);
+		Assert.True(Module.SerialOpen((Serial*)dlInterface, 9600));
+		close(slave);
+		return dlInterface;
+	}
+
+	/// <summary>What the program sent to the device, waiting until at least count bytes came.</summary>
+	private string Received(int count)
+	{
+		byte[] buffer = new byte[4096];
+		int length = 0;
+		while (length < count)
+		{
+			length += read(device, buffer, 4096 - length);
+		}
+		return BitConverter.ToString(buffer, 0, length);
+	}
+
+	[Fact]
+	public void SerialOpensWritesReadsAndCloses()
+	{
+		Serial* serial = (Serial*)OpenDevice();
+		Assert.True(Module.SerialIsOpen(serial));
+		Assert.Equal(9600, Module.SerialGetBaudRate(serial));
+		byte* bytes = stackalloc byte[8];
+		*bytes = 0x55;
+		*(bytes + 1) = 0x0A;
+		Assert.Equal(2u, Module.SerialWrite(serial, bytes, 2u));
+		Assert.Equal("55-0A", Received(2));
+		Assert.Equal(0u, Module.SerialRead(serial, bytes, 8u));
+		write(device, new byte[] { 0x0D, 0x00, 0x7F }, 3);
+		Thread.Sleep(100);
+		Assert.Equal(2u, Module.SerialRead(serial, bytes, 2u));
+		Assert.Equal(0x0D, *bytes);
+		Assert.Equal(1u, Module.SerialRead(serial, bytes + 2, 8u));
+		Assert.Equal(0x7F, *(bytes + 2));
+		Module.SerialClose(serial);
+		Assert.False(Module.SerialIsOpen(serial));
+		Assert.Equal(0u, Module.SerialWrite(serial, bytes, 2u));
+		close(device);
+	}
+
+	[Fact]
+	public void SerialOpenFailsWithNoDeviceBehindThePort()
+	{
+		Serial* serial = Module.SerialCtor((Serial*)Module.@new(56u));
+		int port = 9;
+		Module.SerialSetPort(serial, &port);
+		Environment.SetEnvironmentVariable("COM9", null);
+		Assert.False(Module.SerialOpen(serial, 19200));
+		Environment.SetEnvironmentVariable("COM9", "/nonexistent/tty");
+		Assert.False(Module.SerialOpen(serial, 19200));
+		Assert.False(Module.SerialIsOpen(serial));
+	}
 	[Fact]
 	public void DlConfigReadsBaudRateFromDataLoaderCfgInTheCurrentFolder()
 	{
