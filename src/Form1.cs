@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows.Forms;
 
 namespace DataLoader
@@ -12,6 +14,9 @@ namespace DataLoader
 		private CheckBox hexAsciiCheckBox = new CheckBox();
 		private Button openButton = new Button();
 		private Label portLabel = new Label();
+		private TextBox commandTextBox = new TextBox();
+		private TextBox goodResponseTextBox = new TextBox();
+		private Button sendButton = new Button();
 		private Label messageLabel = new Label();
 		private Timer processTimer = new Timer();
 
@@ -34,8 +39,13 @@ namespace DataLoader
 			openButton.Text = "Open";
 			openButton.Click += OpenButtonClick;
 			portLabel.SetBounds(255, 12, 160, 20);
+			commandTextBox.SetBounds(10, 45, 150, 20);
+			goodResponseTextBox.SetBounds(170, 45, 100, 20);
+			sendButton.SetBounds(280, 43, 60, 24);
+			sendButton.Text = "Send";
+			sendButton.Click += SendButtonClick;
 			messageLabel.SetBounds(120, 84, 290, 20);
-			Controls.AddRange(new Control[] { portUpDown, hexAsciiCheckBox, openButton, portLabel, messageLabel });
+			Controls.AddRange(new Control[] { portUpDown, hexAsciiCheckBox, openButton, portLabel, commandTextBox, goodResponseTextBox, sendButton, messageLabel });
 			FormClosed += (sender, e) => Module.SerialDtor((Serial*)dlInterface);
 			processTimer.Interval = 10;
 			processTimer.Tick += ProcessTimerTick;
@@ -71,8 +81,20 @@ namespace DataLoader
 			}
 		}
 
+		private void SendButtonClick(object sender, EventArgs e)
+		{
+			byte[] goodResponse = Encoding.ASCII.GetBytes(goodResponseTextBox.Text);
+			byte* goodResponsePtr = (byte*)Module.@new((uint)goodResponse.Length + 1u);
+			Marshal.Copy(goodResponse, 0, (IntPtr)goodResponsePtr, goodResponse.Length);
+			fixed (byte* commandPtr = Encoding.ASCII.GetBytes(commandTextBox.Text + "\0"))
+			{
+				Module.DlInterfaceQueueCommand(dlInterface, commandPtr, goodResponsePtr, 100);
+			}
+		}
+
 		private void ProcessTimerTick(object sender, EventArgs e)
 		{
+			Module.DlInterfaceProcess(dlInterface);
 			messageLabel.Text = new string(Module.DlInterfaceGetMessage(dlInterface));
 		}
 	}

@@ -181,6 +181,68 @@ internal class Module
 		return result;
 	}
 
+	public unsafe static void DlInterfaceSetMessage(DlInterface* thisPtr, string message)
+	{
+		int i = 0;
+		for (; i < message.Length && i < 105; i++)
+		{
+			*((byte*)thisPtr + 956 + i) = (byte)message[i];
+		}
+		*((byte*)thisPtr + 956 + i) = 0;
+	}
+
+	/// <summary>
+	/// Called every 10 ms. State 7 sends the queued command (converted from hex text with Hex ASCII
+	/// on) and goes to 8; state 8 reads until the good response arrives or the timeout runs out.
+	/// </summary>
+	public unsafe static void DlInterfaceProcess(DlInterface* thisPtr)
+	{
+		if (*(short*)((byte*)thisPtr + 1064) == 7)
+		{
+			if (!SerialIsOpen((Serial*)thisPtr))
+			{
+				DlInterfaceSetMessage(thisPtr, "Port not open");
+				*(sbyte*)((byte*)thisPtr + 1067) = 0;
+				*(short*)((byte*)thisPtr + 1064) = 0;
+				return;
+			}
+			SerialRead((Serial*)thisPtr, (byte*)thisPtr + 356, 600u);
+			*(byte*)((byte*)thisPtr + 56 + *(ushort*)((byte*)thisPtr + 1062)) = 0;
+			ushort length = *(ushort*)((byte*)thisPtr + 1062);
+			if (SerialGetHexAsciiFlag((Serial*)thisPtr))
+			{
+				length = HexAsciiStringToBytes((byte*)thisPtr + 56);
+			}
+			SerialWrite((Serial*)thisPtr, (byte*)thisPtr + 56, length);
+			*(short*)((byte*)thisPtr + 1064) = 8;
+		}
+		else if (*(short*)((byte*)thisPtr + 1064) == 8)
+		{
+			int count = *(int*)((byte*)thisPtr + 1072);
+			count += (int)SerialRead((Serial*)thisPtr, (byte*)thisPtr + 356 + count, (uint)(600 - count));
+			*(int*)((byte*)thisPtr + 1072) = count;
+			short goodLength = *(short*)((byte*)thisPtr + 1076);
+			for (int i = 0; i + goodLength <= count; i++)
+			{
+				if (Module.strncmp((sbyte*)thisPtr + 356 + i, (sbyte*)(*(int*)((byte*)thisPtr + 1068)), (uint)goodLength) == 0)
+				{
+					DlInterfaceSetMessage(thisPtr, "OK");
+					*(sbyte*)((byte*)thisPtr + 1066) = 1;
+					*(sbyte*)((byte*)thisPtr + 1067) = 0;
+					*(short*)((byte*)thisPtr + 1064) = 0;
+					return;
+				}
+			}
+			*(short*)((byte*)thisPtr + 1078) = (short)(*(ushort*)((byte*)thisPtr + 1078) - 1);
+			if (*(ushort*)((byte*)thisPtr + 1078) == 0)
+			{
+				DlInterfaceSetMessage(thisPtr, "Timeout");
+				*(sbyte*)((byte*)thisPtr + 1067) = 0;
+				*(short*)((byte*)thisPtr + 1064) = 0;
+			}
+		}
+	}
+
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe static bool DlInterfaceQueueCommand(DlInterface* thisPtr, byte* stringPtr, byte* goodResponsePtr, ushort timeout)
 	{

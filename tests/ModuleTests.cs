@@ -49,6 +49,56 @@ public unsafe class ModuleTests
 		return BitConverter.ToString(buffer, 0, length);
 	}
 
+	/// <summary>The text, zero-terminated, in memory from Module.@new as the window's buffers are.</summary>
+	private static byte* Native(string text)
+	{
+		byte* textPtr = (byte*)Module.@new((uint)text.Length + 1u);
+		Marshal.Copy(Encoding.ASCII.GetBytes(text), 0, (IntPtr)textPtr, text.Length);
+		return textPtr;
+	}
+
+	private static string Message(DlInterface* dlInterface)
+	{
+		return new string(Module.DlInterfaceGetMessage(dlInterface));
+	}
+
+	[Fact]
+	public void CommandIsSentAndItsGoodResponseAwaited()
+	{
+		DlInterface* dlInterface = OpenDevice();
+		Module.DlInterfaceQueueCommand(dlInterface, Native("HELLO"), Native("OK"), 100);
+		Module.DlInterfaceProcess(dlInterface);
+		Assert.Equal("48-45-4C-4C-4F", Received(5));
+		write(device, Encoding.ASCII.GetBytes("..OK\r\n"), 6);
+		Thread.Sleep(100);
+		Module.DlInterfaceProcess(dlInterface);
+		Assert.Equal("OK", Message(dlInterface));
+
+		write(device, Encoding.ASCII.GetBytes("READY"), 5);
+		Thread.Sleep(100);
+		Module.DlInterfaceQueueCommand(dlInterface, Native("PING"), Native("READY"), 3);
+		for (int i = 0; i < 3; i++)
+		{
+			Module.DlInterfaceProcess(dlInterface);
+		}
+		Assert.Equal("OK", Message(dlInterface));
+		Module.DlInterfaceProcess(dlInterface);
+		Assert.Equal("Timeout", Message(dlInterface));
+		Assert.Equal("50-49-4E-47", Received(4));
+
+		bool hexAsciiFlag = true;
+		Module.SerialSetHexAsciiFlag((Serial*)dlInterface, &hexAsciiFlag);
+		Module.DlInterfaceQueueCommand(dlInterface, Native("41 42"), Native("OK"), 100);
+		Module.DlInterfaceProcess(dlInterface);
+		Assert.Equal("41-42", Received(2));
+
+		Module.SerialClose((Serial*)dlInterface);
+		Module.DlInterfaceQueueCommand(dlInterface, Native("HELLO"), Native("OK"), 100);
+		Module.DlInterfaceProcess(dlInterface);
+		Assert.Equal("Port not open", Message(dlInterface));
+		close(device);
+	}
+
 	[Fact]
 	public void SerialOpensWritesReadsAndCloses()
 	{
