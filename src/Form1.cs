@@ -17,6 +17,7 @@ namespace DataLoader
 		private TextBox commandTextBox = new TextBox();
 		private TextBox goodResponseTextBox = new TextBox();
 		private Button sendButton = new Button();
+		private Button downloadButton = new Button();
 		private Label messageLabel = new Label();
 		private Timer processTimer = new Timer();
 
@@ -44,8 +45,11 @@ namespace DataLoader
 			sendButton.SetBounds(280, 43, 60, 24);
 			sendButton.Text = "Send";
 			sendButton.Click += SendButtonClick;
+			downloadButton.SetBounds(10, 80, 100, 24);
+			downloadButton.Text = "Download...";
+			downloadButton.Click += DownloadButtonClick;
 			messageLabel.SetBounds(120, 84, 290, 20);
-			Controls.AddRange(new Control[] { portUpDown, hexAsciiCheckBox, openButton, portLabel, commandTextBox, goodResponseTextBox, sendButton, messageLabel });
+			Controls.AddRange(new Control[] { portUpDown, hexAsciiCheckBox, openButton, portLabel, commandTextBox, goodResponseTextBox, sendButton, downloadButton, messageLabel });
 			FormClosed += (sender, e) => Module.SerialDtor((Serial*)dlInterface);
 			processTimer.Interval = 10;
 			processTimer.Tick += ProcessTimerTick;
@@ -89,6 +93,18 @@ namespace DataLoader
 			fixed (byte* commandPtr = Encoding.ASCII.GetBytes(commandTextBox.Text + "\0"))
 			{
 				Module.DlInterfaceQueueCommand(dlInterface, commandPtr, goodResponsePtr, 100);
+			}
+		}
+
+		private void DownloadButtonClick(object sender, EventArgs e)
+		{
+			OpenFileDialog openFileDialog = new OpenFileDialog();
+			if (openFileDialog.ShowDialog() == DialogResult.OK)
+			{
+				fixed (byte* fileName = Encoding.Default.GetBytes(openFileDialog.FileName + "\0"))
+				{
+					Module.DownloadFile(dlInterface, (sbyte*)fileName);
+				}
 			}
 		}
 

@@ -306,7 +306,7 @@ internal class Module
 	}
 
 	/// <summary>
-	/// Copies exactly 36 payload bytes, appends their additive checksum, and returns 38. Any other
+	/// Copies exactly 36 payload bytes, appends their additive checksum, and returns 37. Any other
 	/// length or a null pointer returns 0 with the buffer untouched, so callers must treat 0 as
 	/// failure.
 	/// </summary>
@@ -339,10 +339,7 @@ internal class Module
 			}
 			byte b = DlChecksum(bufferPtr, num);
 			*(byte*)((byte*)bufferPtr + num) = b;
-			// The checksum byte counts once and the length is advanced one more time, giving 36 +
-			// 1 + 1 = 38, so the buffer needs at least 38 bytes. The 38th byte is never written
-			// here.
-			num += 1;
+			// The checksum byte counts once, giving 36 + 1 = 37.
 			num += 1;
 			result = num;
 		}
@@ -353,6 +350,43 @@ internal class Module
 	public unsafe static void Main()
 	{
 		WinMain(null, null, null, 1);
+	}
+
+	/// <summary>
+	/// Sends each line of hex text in the file as a data block; a line that is not 36 bytes stops it.
+	/// </summary>
+	public unsafe static void DownloadFile(DlInterface* thisPtr, sbyte* fileName)
+	{
+		if (!SerialIsOpen((Serial*)thisPtr))
+		{
+			DlInterfaceSetMessage(thisPtr, "Port not open");
+			return;
+		}
+		byte* line = stackalloc byte[256];
+		byte* block = stackalloc byte[37];
+		_iobuf* file;
+		fixed (byte* mode = Encoding.ASCII.GetBytes("r\0"))
+		{
+			file = Module.fopen(fileName, (sbyte*)mode);
+		}
+		int blocks = 0;
+		while (file != null && Module.fgets((sbyte*)line, 256, file) != null)
+		{
+			ushort blockLength = DownloadCreateDataBlock(block, line, HexAsciiStringToBytes(line));
+			if (blockLength == 0)
+			{
+				Module.fclose(file);
+				DlInterfaceSetMessage(thisPtr, "Line " + (blocks + 1) + " is not 36 bytes");
+				return;
+			}
+			SerialWrite((Serial*)thisPtr, block, blockLength);
+			blocks++;
+		}
+		if (file != null)
+		{
+			Module.fclose(file);
+		}
+		DlInterfaceSetMessage(thisPtr, "Sent " + blocks + " blocks");
 	}
 
 	public unsafe static int WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, sbyte* lpCmdLine, int nCmdShow)
@@ -594,7 +628,7 @@ internal class Module
 
 	/// <summary>
 	/// Converts hex text to bytes in place and returns the byte count. The first pass keeps only
-	/// 0-9 and A-F, so lowercase letters, spaces and separators are discarded. Writing back into
+	/// 0-9, A-F and a-f, so spaces and separators are discarded. Writing back into
 	/// the same buffer works because the write index never passes the read index.
 	/// </summary>
 	public unsafe static ushort HexAsciiStringToBytes(byte* stringPtr)
@@ -604,7 +638,7 @@ internal class Module
 		while (*(byte*)((byte*)stringPtr + readIndex) != 0)
 		{
 			byte c = *(byte*)((byte*)stringPtr + readIndex);
-			if ((c >= 48 && c <= 57) || (c >= 65 && c <= 70))
+			if ((c >= 48 && c <= 57) || (c >= 65 && c <= 70) || (c >= 97 && c <= 102))
 			{
 				*(byte*)((byte*)stringPtr + writeIndex) = c;
 				writeIndex += 1;

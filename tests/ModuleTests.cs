@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -97,6 +98,33 @@ public unsafe class ModuleTests
 		Module.DlInterfaceProcess(dlInterface);
 		Assert.Equal("Port not open", Message(dlInterface));
 		close(device);
+	}
+
+	[Fact]
+	public void DownloadSendsEachHexLineAsAChecksummedBlock()
+	{
+		DlInterface* dlInterface = OpenDevice();
+		string fileName = Path.GetTempFileName();
+		File.WriteAllText(fileName, new string('1', 72) + "\r\n" + string.Concat(Enumerable.Repeat("ff ", 36)) + "\n");
+		Module.DownloadFile(dlInterface, (sbyte*)Native(fileName));
+		Assert.Equal("Sent 2 blocks", Message(dlInterface));
+		string ones = string.Join("-", Enumerable.Repeat("11", 36));
+		Assert.Equal(ones + "-64-" + string.Join("-", Enumerable.Repeat("FF", 36)) + "-DC", Received(74));
+		File.WriteAllText(fileName, new string('1', 72) + "\n1122\n");
+		Module.DownloadFile(dlInterface, (sbyte*)Native(fileName));
+		Assert.Equal("Line 2 is not 36 bytes", Message(dlInterface));
+		Assert.Equal(ones + "-64", Received(37));
+		File.Delete(fileName);
+		close(device);
+	}
+
+	[Fact]
+	public void HexTextKeepsBothCasesAndDropsSeparatorsAndAnOddDigit()
+	{
+		byte* text = Native("1a-2B 3");
+		Assert.Equal(2, Module.HexAsciiStringToBytes(text));
+		Assert.Equal(0x1A, *text);
+		Assert.Equal(0x2B, *(text + 1));
 	}
 
 	[Fact]
