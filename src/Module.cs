@@ -346,12 +346,6 @@ internal class Module
 		return result;
 	}
 
-	[STAThread]
-	public unsafe static void Main()
-	{
-		WinMain(null, null, null, 1);
-	}
-
 	/// <summary>
 	/// Sends each line of hex text in the file as a data block; a line that is not 36 bytes stops it.
 	/// </summary>
@@ -387,6 +381,12 @@ internal class Module
 			Module.fclose(file);
 		}
 		DlInterfaceSetMessage(thisPtr, "Sent " + blocks + " blocks");
+	}
+
+	[STAThread]
+	public unsafe static void Main()
+	{
+		WinMain(null, null, null, 1);
 	}
 
 	public unsafe static int WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, sbyte* lpCmdLine, int nCmdShow)
