@@ -12,7 +12,7 @@ public unsafe class ModuleTests
 	private static extern int openpty(int* master, int* slave, byte* name, void* termios, void* size);
 
 	[DllImport("libc")]
-	private static extern int read(int fd, byte[] buffer, int count);
+	private static extern int read(int fd, byte* buffer, int count);
 
 	[DllImport("libc")]
 	private static extern int write(int fd, byte[] buffer, int count);
@@ -43,9 +43,12 @@ public unsafe class ModuleTests
 	{
 		byte[] buffer = new byte[4096];
 		int length = 0;
-		while (length < count)
+		fixed (byte* bufferPtr = buffer)
 		{
-			length += read(device, buffer, 4096 - length);
+			while (length < count)
+			{
+				length += read(device, bufferPtr + length, 4096 - length);
+			}
 		}
 		return BitConverter.ToString(buffer, 0, length);
 	}
