@@ -98,12 +98,14 @@ namespace DataLoader
 
 		private void DownloadButtonClick(object sender, EventArgs e)
 		{
-			OpenFileDialog openFileDialog = new OpenFileDialog();
-			if (openFileDialog.ShowDialog() == DialogResult.OK)
+			using (OpenFileDialog openFileDialog = new OpenFileDialog())
 			{
-				fixed (byte* fileName = Encoding.Default.GetBytes(openFileDialog.FileName + "\0"))
+				if (openFileDialog.ShowDialog() == DialogResult.OK)
 				{
-					Module.DownloadFile(dlInterface, (sbyte*)fileName);
+					fixed (byte* fileName = Encoding.Default.GetBytes(openFileDialog.FileName + "\0"))
+					{
+						Module.DownloadFile(dlInterface, (sbyte*)fileName);
+					}
 				}
 			}
 		}

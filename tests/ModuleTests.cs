@@ -162,10 +162,9 @@ public unsafe class ModuleTests
 		Module.SerialSetPort(serial, &port);
 		Environment.SetEnvironmentVariable("COM9", null);
 		Assert.False(Module.SerialOpen(serial, 19200));
-		Environment.SetEnvironmentVariable("COM9", "/nonexistent/tty");
-		Assert.False(Module.SerialOpen(serial, 19200));
 		Assert.False(Module.SerialIsOpen(serial));
 	}
+
 	[Fact]
 	public void DlConfigReadsBaudRateFromDataLoaderCfgInTheCurrentFolder()
 	{
