@@ -295,12 +295,12 @@ internal class Module
 		}
 		else
 		{
-			byte b = 0;
-			for (ushort num = 0; num < bufferLength; num += 1)
+			byte sum = 0;
+			for (ushort i = 0; i < bufferLength; i++)
 			{
-				b = (byte)((uint)b + (uint)(*(byte*)((byte*)bufferPtr + num)));
+				sum = (byte)(sum + *(bufferPtr + i));
 			}
-			result = b;
+			result = sum;
 		}
 		return result;
 	}
@@ -312,7 +312,7 @@ internal class Module
 	/// </summary>
 	public unsafe static ushort DownloadCreateDataBlock(byte* bufferPtr, byte* dataPtr, ushort dataLength)
 	{
-		ushort num = 0;
+		ushort length = 0;
 		ushort result;
 		if (bufferPtr == null)
 		{
@@ -328,20 +328,19 @@ internal class Module
 		}
 		else
 		{
-			for (ushort num2 = 0; num2 < 36; num2 += 1)
+			for (ushort i = 0; i < 36; i++)
 			{
-				if (num2 >= dataLength)
+				if (i >= dataLength)
 				{
 					break;
 				}
-				*(byte*)((byte*)bufferPtr + num) = *(byte*)((byte*)dataPtr + num2);
-				num += 1;
+				*(bufferPtr + length) = *(dataPtr + i);
+				length++;
 			}
-			byte b = DlChecksum(bufferPtr, num);
-			*(byte*)((byte*)bufferPtr + num) = b;
+			*(bufferPtr + length) = DlChecksum(bufferPtr, length);
 			// The checksum byte counts once, giving 36 + 1 = 37.
-			num += 1;
-			result = num;
+			length++;
+			result = length;
 		}
 		return result;
 	}
@@ -595,35 +594,34 @@ internal class Module
 	/// </summary>
 	public unsafe static byte HexAsciiToByte(byte* hexAsciiHigh, byte* hexAsciiLow)
 	{
-		byte b = 0;
+		byte value = 0;
 		if (*hexAsciiHigh >= 48 && *hexAsciiHigh <= 57)
 		{
-			b = (byte)((*hexAsciiHigh - 48u) * 16u);
+			value = (byte)((*hexAsciiHigh - 48u) * 16u);
 		}
 		else if (*hexAsciiHigh >= 65 && *hexAsciiHigh <= 70)
 		{
 			// Adding 10 before subtracting 'A' maps 'C' (67) to 12, so a high digit 'C'
 			// contributes 0xC0.
-			b = (byte)((*hexAsciiHigh + 10u - 65u) * 16u);
+			value = (byte)((*hexAsciiHigh + 10u - 65u) * 16u);
 		}
 		else if (*hexAsciiHigh >= 97 && *hexAsciiHigh <= 102)
 		{
-			b = (byte)((*hexAsciiHigh + 10u - 97u) * 16u);
+			value = (byte)((*hexAsciiHigh + 10u - 97u) * 16u);
 		}
 		if (*hexAsciiLow >= 48 && *hexAsciiLow <= 57)
 		{
-			b = (byte)((uint)b + (*hexAsciiLow - 48u));
+			value = (byte)(value + (*hexAsciiLow - 48u));
 		}
 		else if (*hexAsciiLow >= 65 && *hexAsciiLow <= 70)
 		{
-			b = (byte)((uint)b + (*hexAsciiLow + 10u - 65u));
+			value = (byte)(value + (*hexAsciiLow + 10u - 65u));
 		}
 		else if (*hexAsciiLow >= 97 && *hexAsciiLow <= 102)
 		{
-			b = (byte)((uint)b + (*hexAsciiLow + 10u - 97u));
+			value = (byte)(value + (*hexAsciiLow + 10u - 97u));
 		}
-		byte result = b;
-		return result;
+		return value;
 	}
 
 	/// <summary>
