@@ -263,11 +263,11 @@ internal class Module
 			// contents behind.
 			while (*(ushort*)((byte*)thisPtr + 1062) < 300u)
 			{
-				if (*(byte*)((byte*)stringPtr + *(ushort*)((byte*)thisPtr + 1062)) == 0)
+				if (*(stringPtr + *(ushort*)((byte*)thisPtr + 1062)) == 0)
 				{
 					break;
 				}
-				*(byte*)((byte*)thisPtr + 56 + *(ushort*)((byte*)thisPtr + 1062)) = *(byte*)((byte*)stringPtr + *(ushort*)((byte*)thisPtr + 1062));
+				*(byte*)((byte*)thisPtr + 56 + *(ushort*)((byte*)thisPtr + 1062)) = *(stringPtr + *(ushort*)((byte*)thisPtr + 1062));
 				*(short*)((byte*)thisPtr + 1062) = (short)(*(ushort*)((byte*)thisPtr + 1062) + 1u);
 			}
 			*(short*)((byte*)thisPtr + 1064) = 7;
@@ -633,12 +633,12 @@ internal class Module
 	{
 		ushort readIndex = 0;
 		ushort writeIndex = 0;
-		while (*(byte*)((byte*)stringPtr + readIndex) != 0)
+		while (*(stringPtr + readIndex) != 0)
 		{
-			byte c = *(byte*)((byte*)stringPtr + readIndex);
+			byte c = *(stringPtr + readIndex);
 			if ((c >= 48 && c <= 57) || (c >= 65 && c <= 70) || (c >= 97 && c <= 102))
 			{
-				*(byte*)((byte*)stringPtr + writeIndex) = c;
+				*(stringPtr + writeIndex) = c;
 				writeIndex += 1;
 			}
 			readIndex += 1;
@@ -653,7 +653,7 @@ internal class Module
 		// re-terminated after the bytes.
 		while (readIndex < hexLength)
 		{
-			*(byte*)((byte*)stringPtr + writeIndex) = HexAsciiToByte((byte*)stringPtr + readIndex, (byte*)stringPtr + readIndex + 1);
+			*(stringPtr + writeIndex) = HexAsciiToByte(stringPtr + readIndex, stringPtr + readIndex + 1);
 			writeIndex += 1;
 			readIndex += 2;
 		}
